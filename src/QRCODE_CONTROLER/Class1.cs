@@ -223,7 +223,7 @@ namespace QRCODE_CONTROLER
 			try
 			{
 				DataAccesLayerManager.SaveMailDefinition(dataToSave);
-				(_paramAppQrcode).MailDef = LoadMailDefinition();
+				getParamAppQrcode().MailDef = LoadMailDefinition();
 			}
 			catch (Exception ex)
 			{
@@ -248,7 +248,8 @@ namespace QRCODE_CONTROLER
 			try
 			{
 				DataAccesLayerManager.SaveMailProvider(dataToSave);
-				_paramAppQrcode.MailPro = LoadMailProvider();
+				_mailProvider = null;
+				getParamAppQrcode().MailPro = LoadMailProvider();
 			}
 			catch (Exception ex)
 			{
@@ -257,8 +258,8 @@ namespace QRCODE_CONTROLER
 		}
 
 		/// <summary>
-		/// The provider is cached once loaded; SaveMailProvider only picks up the new value if the
-		/// cache is reset elsewhere.
+		/// The provider is cached once loaded; SaveMailProvider resets the cache so that the saved
+		/// value is read again.
 		/// </summary>
 		public static MailProvider LoadMailProvider()
 		{
