@@ -12,6 +12,8 @@ namespace QRCODE_DAL
 	/// </summary>
 	public static class DataAccesLayerManager
 	{
+		static readonly string Schema = new StreamReader(typeof(DataAccesLayerManager).Assembly.GetManifestResourceStream("QRCODE_DAL.QRCODE.sql")).ReadToEnd();
+
 		public static List<IndividuInfo> GetIndividuEligible(int borneMin, int borneMax)
 		{
 			return Query<IndividuInfo>("SELECT * FROM INDIVIDU WHERE NumBadge BETWEEN $borneMin AND $borneMax", new { borneMin, borneMax });
@@ -61,10 +63,7 @@ namespace QRCODE_DAL
 			var connection = new SqliteConnection("Data Source=QRCODE.db");
 			connection.Open();
 			var command = connection.CreateCommand();
-			using (var schema = new StreamReader(typeof(DataAccesLayerManager).Assembly.GetManifestResourceStream("QRCODE_DAL.QRCODE.sql")))
-			{
-				command.CommandText = schema.ReadToEnd();
-			}
+			command.CommandText = Schema;
 			command.ExecuteNonQuery();
 			command.CommandText = sql;
 			foreach (var property in values?.GetType().GetProperties() ?? Array.Empty<System.Reflection.PropertyInfo>())
