@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Xml.Linq;
 using System.Threading.Tasks;
@@ -44,8 +43,7 @@ namespace QRCODE_CONTROLER
 		{
 			// Site code is zero-padded to five digits, then the badge is wrapped in zeros: site 42
 			// and badge 1234 give "00042012340".
-			string qrPart = _codageSite.ToString("D5") + $"0{_indivInfo.NumBadge}0";
-			return qrPart;
+			return _codageSite.ToString("D5") + $"0{_indivInfo.NumBadge}0";
 		}
 
 		public string GetMailToSend()
@@ -148,9 +146,7 @@ namespace QRCODE_CONTROLER
 				// Each bound falls back to 0 when the Params element, the named param or a
 				// parseable integer is missing; a param without a Name attribute throws instead.
 				BorneMin = int.TryParse(allParms?.Elements("param").Where(ac => ac.Attribute("Name").Value == "BorneMin").FirstOrDefault()?.Value, out BorneMin) ? BorneMin : default;
-				allParms = configToApply.Element("Params");
 				BorneMax = int.TryParse(allParms?.Elements("param").Where(ac => ac.Attribute("Name").Value == "BorneMax").FirstOrDefault()?.Value, out BorneMax) ? BorneMax : default;
-				allParms = configToApply.Element("Params");
 				CodageSite = int.TryParse(allParms?.Elements("param").Where(ac => ac.Attribute("Name").Value == "CodageSite").FirstOrDefault()?.Value, out CodageSite) ? CodageSite : default;
 			}
 			catch (Exception ex)
@@ -170,8 +166,7 @@ namespace QRCODE_CONTROLER
 				var resultSentQrcode = GetIndividuQrcodeSended();
 				// People already recorded as sent are excluded by badge number; this is a linear
 				// scan of the sent list per candidate.
-				var resultTriFinal = resultTri.Where(s => !resultSentQrcode.Any(f => f.NumBadge == s.NumBadge)).ToList();
-				return resultTriFinal;
+				return resultTri.Where(s => !resultSentQrcode.Any(f => f.NumBadge == s.NumBadge)).ToList();
 			}
 			catch (Exception ex)
 			{
@@ -287,7 +282,6 @@ namespace QRCODE_CONTROLER
 			{
 				var param = getParamAppQrcode();
 				var sender = new QRSender(param.MailPro.Host, param.MailPro.Port, param.MailPro.FromEmail, param.MailPro.CredentialUserName, param.MailPro.CredentialUserPassword);
-				var stopwatch = Stopwatch.StartNew();
 				// All sends start at once when the list is materialised below, not one at a time.
 				var t3 = individuEligible.Select(indiv => new Tuple<Task<object>, IndividuInfo>(sender.SendQRCODEMail(new MailManagerQRAccess(param.MailDef, indiv, param.CodageSite)), indiv));
 				var mailSentTasks = t3.Select(x => x.Item1) //select tasks
@@ -303,19 +297,18 @@ namespace QRCODE_CONTROLER
 						// The sender's result is either the person on success or an exception
 						// paired with the person on failure; any other result is dropped without
 						// being counted.
-						if (finished.Result is IndividuInfo)
+						if (finished.Result is IndividuInfo val)
 						{
-							var val = finished.Result as IndividuInfo;
 							// A send is recorded as done before the event fires, so handlers see
 							// the updated state.
 							AddIndividuQrcodeSended(val);
 							eventHandler?.Invoke(null, new IndividuEventArgs { IndivInfo = val });
 						}
-						else if (finished.Result is Tuple<Exception, object>)
+						else if (finished.Result is Tuple<Exception, object> failure)
 						{
-							qrNotSended.Add((finished.Result as Tuple<Exception, object>).Item2 as IndividuInfo);
+							qrNotSended.Add(failure.Item2 as IndividuInfo);
 							// Error texts are concatenated without a separator.
-							message += $"{(finished.Result as Tuple<Exception, object>).Item1?.Message}{(finished.Result as Tuple<Exception, object>).Item1?.InnerException?.Message }";
+							message += $"{failure.Item1?.Message}{failure.Item1?.InnerException?.Message}";
 						}
 						// The finished task is removed so the loop ends once every send has
 						// produced a result.
@@ -324,7 +317,6 @@ namespace QRCODE_CONTROLER
 
 
 				}
-				stopwatch.Stop();
 			}
 			else
 			{

@@ -13,7 +13,7 @@ namespace QRCODE_DAL
 		public ControlerException() : base() { }
 		public ControlerException(string message) : base(message)
 		{
-			Trace.TraceError($"{message}");
+			Trace.TraceError(message);
 		}
 		public ControlerException(string message, Exception innerException) : base(message, innerException)
 		{
