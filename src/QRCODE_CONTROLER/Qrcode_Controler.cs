@@ -283,8 +283,8 @@ namespace QRCODE_CONTROLER
 				var param = getParamAppQrcode();
 				var sender = new QRSender(param.MailPro.Host, param.MailPro.Port, param.MailPro.FromEmail, param.MailPro.CredentialUserName, param.MailPro.CredentialUserPassword);
 				// All sends start at once when the list is materialised below, not one at a time.
-				var t3 = individuEligible.Select(indiv => new Tuple<Task<object>, IndividuInfo>(sender.SendQRCODEMail(new MailManagerQRAccess(param.MailDef, indiv, param.CodageSite)), indiv));
-				var mailSentTasks = t3.Select(x => x.Item1) //select tasks
+				var sendsWithIndividu = individuEligible.Select(indiv => new Tuple<Task<object>, IndividuInfo>(sender.SendQRCODEMail(new MailManagerQRAccess(param.MailDef, indiv, param.CodageSite)), indiv));
+				var mailSentTasks = sendsWithIndividu.Select(x => x.Item1) //select tasks
 					.ToList();
 
 				while (mailSentTasks.Any())
